@@ -3329,7 +3329,7 @@ namespace TDMSAPI
         {
             
             
-            HttpWebRequest tokenRequest = (HttpWebRequest)WebRequest.Create("http://tokenserver.example:444/token?authType=WIN");
+            HttpWebRequest tokenRequest = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("TDMSAPI_TOKEN_URL") ?? "http://tokenserver.example:444/token?authType=WIN");
             tokenRequest.Method = "POST";
             tokenRequest.Accept = "/";
             tokenRequest.ContentType = "text/plain";
@@ -3849,6 +3849,7 @@ namespace TDMSAPI
             public GetServerURL(TDMSApplication thisApplication, TDMSObject thisObject)
             {
                 SysadminPermissions = TDMSPermissions.GetSysadminPermissions(thisApplication.Context);
+                ThisApplication = thisApplication;
             }
 
             public string Execute()
