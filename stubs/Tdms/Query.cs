@@ -9,7 +9,7 @@ namespace Tdms
   public enum TDMSQueryConditionType
   {
     tdmQueryConditionObjectDef, tdmQueryConditionAttribute,
-    tdmQueryConditionDescription, tdmQueryConditionStatusName, tdmQueryConditionVersionName, tdmQueryConditionVersionDescription
+    tdmQueryConditionDescription, tdmQueryConditionStatusName
   }
 
   public class TDMSQuery
