@@ -1,9 +1,11 @@
 // Example host: loads the TDMSAPI controller over the stand-in of the host server (stubs/Tdms).
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using System.Globalization;
 using Tdms;
 using TDMSAPI;
 
+CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("ru-RU");
 var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddTdmsServer();
 builder.Services.AddTdmsSignIn();

@@ -610,7 +610,7 @@ namespace TDMSAPI
         }
         else if ((tobject.GetType().GetProperty("ObjectGuid")).GetValue(tobject) != null)
         {
-          var t_object = ThisApplication.Context.Data.Objects.First(o => o.ObjectGuid == tobject.ObjectGuid);
+          var t_object = ThisApplication.Context.Data.Objects.FirstOrDefault(o => o.ObjectGuid == tobject.ObjectGuid);
           if (t_object == null) return "В системе не найден объект с ObjectGuid = " + tobject.ObjectGuid;
           curObject = ThisApplication.GetObjectByHandle(t_object.Handle);
         }
@@ -866,13 +866,13 @@ namespace TDMSAPI
                 case TDMSDataType.tdmObjectTypeTable:
                   if (string.IsNullOrEmpty(attr.Value.ToString())) { t_object.Attributes[attr.SysName].Value = ""; break; }
                   TDMSObject ObjectFM = ThisApplication.GetObjectByGUID(attr.Value.ToString());
-                  if (t_att.Value == null) t_att.Value = _value = ObjectFM;
+                  t_att.Value = _value = ObjectFM;
                   break;
 
                 case TDMSDataType.tdmUserTypeTable:
                   if (string.IsNullOrEmpty(attr.Value.ToString())) { t_object.Attributes[attr.SysName].Value = ""; break; }
                   TDMSUser userFM = ThisApplication.Users.Where(user => user.SysName == attr.Value.ToString()).First();
-                  if (t_att.Value == null) t_att.Value = _value = userFM;
+                  t_att.Value = _value = userFM;
                   break;
 
                 case TDMSDataType.tdmDateTime:
@@ -891,7 +891,7 @@ namespace TDMSAPI
                 case TDMSDataType.tdmStorageType:
                   if (string.IsNullOrEmpty(attr.Value.ToString())) { t_object.Attributes[attr.SysName].Value = ""; break; }
                   TDMSClassifier classifier = ThisApplication.Classifiers.FindBySysId(attr.Value.ToString());
-                  if (t_att.Value == null) t_att.Value = _value = classifier;
+                  t_att.Value = _value = classifier;
                   break;
 
                 case TDMSDataType.tdmObjectTypeTableMultiple:
@@ -1009,13 +1009,13 @@ namespace TDMSAPI
                   case TDMSDataType.tdmObjectTypeTable:
                     if (string.IsNullOrEmpty(attr.Value.ToString())) { t_object.Attributes[attr.SysName].Value = ""; break; }
                     TDMSObject ObjectFM = ThisApplication.GetObjectByGUID(attr.Value.ToString());
-                    if (t_att.Value == null) t_att.Value = _value = ObjectFM;
+                    t_att.Value = _value = ObjectFM;
                     break;
 
                   case TDMSDataType.tdmUserTypeTable:
                     if (string.IsNullOrEmpty(attr.Value.ToString())) { t_object.Attributes[attr.SysName].Value = ""; break; }
                     TDMSUser userFM = ThisApplication.Users.FirstOrDefault(user => user.SysName == attr.Value.ToString());
-                    if (t_att.Value == null) t_att.Value = _value = userFM;
+                    t_att.Value = _value = userFM;
                     break;
 
                   case TDMSDataType.tdmDateTime:
@@ -1032,7 +1032,7 @@ namespace TDMSAPI
                   case TDMSDataType.tdmClassifier:
                     if (string.IsNullOrEmpty(attr.Value.ToString())) { t_object.Attributes[attr.SysName].Value = ""; break; }
                     TDMSClassifier classifier = ThisApplication.Classifiers.FindBySysId(attr.Value.ToString());
-                    if (t_att.Value == null) t_att.Value = _value = classifier;
+                    t_att.Value = _value = classifier;
                     break;
 
                   case TDMSDataType.tdmObjectTypeTableMultiple:
@@ -1227,7 +1227,7 @@ namespace TDMSAPI
         foreach (TDMSObject obj in curObject.Uplinks)
         {
           TDMSLinks links = obj.Links;
-          bool isprimary = links.Count(link => link.Primary) > 0 ? true : false;
+          bool isprimary = links.Count(link => link.Primary && link.Object == curObject) > 0 ? true : false;
           rrr.TContent[rrk] = new JShortObject()
           {
             Primary = isprimary,
@@ -1902,7 +1902,7 @@ namespace TDMSAPI
       }
       catch (Exception ex)
       {
-        return StatusCode(400, ex);
+        return StatusCode(400, ex.Message + "\n" + ex.StackTrace);
       }
     }
     public Object Createlink()
@@ -2697,7 +2697,7 @@ namespace TDMSAPI
             continue;
           }
           
-          var tuser = ThisApplication.Users.First(user=>user.SysName==t_login); 
+          var tuser = ThisApplication.Users.FirstOrDefault(user=>user.SysName==t_login); 
           if (tuser != null)
             UpdateUser(tuser, usert);
                

@@ -50,8 +50,9 @@ namespace TDMSAPI.Tests
       Assert.Equal(new[] { child }, await Listed("Getobjectcontent", container));
       Assert.Equal(HttpStatusCode.NotFound, (await host.Api(new { Mode = "Createlink", TObject = new { GUID = child, Parent = Unknown } })).Status);
 
+      await host.Create(container, "Своё");
       var uplinks = (await host.Json(new { Mode = "Getobjectuplinks", TObject = new { GUID = child } })).GetProperty("TContent").EnumerateArray();
-      // Primary: the uplink holds an object whose parent it is
+      // Primary: the uplink is the parent of this object
       Assert.Equal(new[] { folder + " True", container + " False" }, uplinks.Select(u => u.GetProperty("GUID").GetString() + " " + u.GetProperty("Primary")));
     }
 
@@ -96,11 +97,13 @@ namespace TDMSAPI.Tests
     [Fact]
     public async Task Createversion_makes_the_active_version()
     {
-      string guid = await host.Create(Host.Root, "Документ", "O_DOCUMENT", new { SysName = "A_NAME", Value = "Вал" });
+      string folder = await host.Create(Host.Root, "Папка", "O_FOLDER");
+      string guid = await host.Create(folder, "Документ", "O_DOCUMENT", new { SysName = "A_NAME", Value = "Вал" });
       var version = await host.Json(new { Mode = "Createversion", TObject = new { GUID = guid, VersionName = "2a", VersionDescription = "Правка" } });
       Assert.Equal("2a Правка Вал True", string.Join(" ", version.GetProperty("VersionName"), version.GetProperty("VersionDescription"),
         Host.Attribute(version, "A_NAME").GetProperty("Value"), version.GetProperty("ActiveVersion")));
       Assert.Equal(guid, version.GetProperty("ObjectGuid").GetString());
+      Assert.Equal(new[] { version.GetProperty("GUID").GetString() }, await Listed("Getobjectcontent", folder));
       var next = await host.Json(new { Mode = "Createversion", TObject = new { GUID = guid } });
       Assert.Equal("3", next.GetProperty("VersionName").GetString());
       var first = await host.Json(new { Mode = "Getobject", TObject = new { GUID = guid } });
@@ -116,6 +119,7 @@ namespace TDMSAPI.Tests
       Assert.Equal(active, (await host.Json(new { Mode = "Getobjectactiveversion", TObject = new { GUID = guid } })).GetProperty("GUID").GetString());
       Assert.Equal(active, (await host.Json(new { Mode = "Getobjectactiveversion", TObject = new { ObjectGuid = guid } })).GetProperty("GUID").GetString());
       Assert.Equal((HttpStatusCode.NotFound, "В запросе не найдены параметры: GUID, ObjectGuid"), await host.Api(new { Mode = "Getobjectactiveversion", TObject = new { } }));
+      Assert.Equal("В системе не найден объект с ObjectGuid = " + Unknown, (await host.Api(new { Mode = "Getobjectactiveversion", TObject = new { ObjectGuid = Unknown } })).Text);
     }
 
     [Fact]

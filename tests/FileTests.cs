@@ -97,6 +97,9 @@ namespace TDMSAPI.Tests
       string guid = await DocumentWith("a.txt", "b.txt", "c.pdf");
       Assert.Equal((HttpStatusCode.OK, "Файл(ы) успешно удалены"), await host.Api(new { Mode = "Deletefiles", TObject = new { GUID = guid, TFiles = new[] { new { FileName = "b.txt" } } } }));
       Assert.Equal(new[] { "a.txt", "c.pdf" }, await FileNames(guid));
+      var (status, text) = await host.Api(new { Mode = "Deletefiles", TObject = new { GUID = guid, TFiles = new[] { new { FileName = "b.txt" } } } });
+      Assert.Equal(HttpStatusCode.BadRequest, status);
+      Assert.StartsWith("Object reference not set", text);
       await host.Api(new { Mode = "Deletefiles", TObject = new { GUID = guid, TFiles = new[] { new { FileDefName = "F_PDF" } } } });
       Assert.Equal(new[] { "a.txt" }, await FileNames(guid));
       string other = await DocumentWith("a.txt", "c.pdf");

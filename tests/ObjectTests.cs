@@ -91,7 +91,7 @@ namespace TDMSAPI.Tests
           TAttributes = new object[]
           {
             new { SysName = "A_NAME", Value = "Вал" }, new { SysName = "A_NOTE", Value = "Длинный текст" }, new { SysName = "A_PAGES", Value = 12 },
-            new { SysName = "A_WEIGHT", Value = 4.5 }, new { SysName = "A_SIGNED", Value = true }, new { SysName = "A_DATE", Value = "2026-12-01 10:30:00" },
+            new { SysName = "A_WEIGHT", Value = 4.5 }, new { SysName = "A_SIGNED", Value = true }, new { SysName = "A_DATE", Value = "01.12.2026 10:30:00" },
             new { SysName = "A_BASE_DOC", Value = Host.Sample }, new { SysName = "A_AUTHOR", Value = "USER_IVANOV" }, new { SysName = "A_DEPARTMENT", Value = "DEP_ARCHIVE" },
             new
             {
@@ -108,9 +108,8 @@ namespace TDMSAPI.Tests
       Assert.Equal(Host.Root, created.GetProperty("Parent").GetString());
       Assert.Equal("S_DRAFT", created.GetProperty("StatusName").GetString());
       string Value(string sysName) => Host.Attribute(created, sysName).GetProperty("Value").ToString();
-      Assert.Equal(new[] { "Вал", "Длинный текст", "12", "4.5", "True", Host.Sample, "USER_IVANOV", "DEP_ARCHIVE" },
-        new[] { "A_NAME", "A_NOTE", "A_PAGES", "A_WEIGHT", "A_SIGNED", "A_BASE_DOC", "A_AUTHOR", "A_DEPARTMENT" }.Select(Value));
-      Assert.Equal(new DateTime(2026, 12, 1, 10, 30, 0), DateTime.Parse(Value("A_DATE")));
+      Assert.Equal(new[] { "Вал", "Длинный текст", "12", "4.5", "True", "01.12.2026 10:30:00", Host.Sample, "USER_IVANOV", "DEP_ARCHIVE" },
+        new[] { "A_NAME", "A_NOTE", "A_PAGES", "A_WEIGHT", "A_SIGNED", "A_DATE", "A_BASE_DOC", "A_AUTHOR", "A_DEPARTMENT" }.Select(Value));
       var rows = Host.Attribute(created, "A_REFERENCES").GetProperty("TTableRows");
       Assert.Equal(new[] { Host.Sample + " первая", " вторая" }, rows.EnumerateArray().Select(r =>
         Host.Attribute(r, "A_REF_DOC").GetProperty("Value").GetString() + " " + Host.Attribute(r, "A_REF_NOTE").GetProperty("Value").GetString()));
@@ -141,15 +140,17 @@ namespace TDMSAPI.Tests
     [Fact]
     public async Task Editobject_changes_properties_and_attributes()
     {
-      string guid = await host.Create(Host.Root, "Черновик");
+      string guid = await host.Create(Host.Root, "Черновик", "O_DOCUMENT", new { SysName = "A_AUTHOR", Value = "USER_IVANOV" },
+        new { SysName = "A_DEPARTMENT", Value = "DEP_ARCHIVE" }, new { SysName = "A_BASE_DOC", Value = Host.Sample });
       Assert.Equal((HttpStatusCode.OK, "OK"), await host.Api(new
       {
         Mode = "Editobject",
-        TObject = new { GUID = guid, Description = "Чистовик", StatusName = "S_APPROVED", TAttributes = new object[] { new { SysName = "A_PAGES", Value = "15" }, new { SysName = "A_SIGNED", Value = false } } }
+        TObject = new { GUID = guid, Description = "Чистовик", StatusName = "S_APPROVED", TAttributes = new object[] { new { SysName = "A_PAGES", Value = "15" }, new { SysName = "A_SIGNED", Value = false },
+          new { SysName = "A_AUTHOR", Value = "USER_TEST" }, new { SysName = "A_DEPARTMENT", Value = "DEP_DESIGN" }, new { SysName = "A_BASE_DOC", Value = Host.Root } } }
       }));
       var found = await host.Json(new { Mode = "Getobject", TObject = new { GUID = guid } });
-      Assert.Equal("Чистовик S_APPROVED 15 False", string.Join(" ", found.GetProperty("Description"), found.GetProperty("StatusName"),
-        Host.Attribute(found, "A_PAGES").GetProperty("Value"), Host.Attribute(found, "A_SIGNED").GetProperty("Value")));
+      Assert.Equal("Чистовик S_APPROVED 15 False USER_TEST DEP_DESIGN " + Host.Root, string.Join(" ", found.GetProperty("Description"), found.GetProperty("StatusName"),
+        string.Join(" ", new[] { "A_PAGES", "A_SIGNED", "A_AUTHOR", "A_DEPARTMENT", "A_BASE_DOC" }.Select(a => Host.Attribute(found, a).GetProperty("Value")))));
       Assert.Equal(HttpStatusCode.NotFound, (await host.Api(new { Mode = "Editobject", TObject = new { GUID = "{00000000-0000-0000-0000-000000000000}" } })).Status);
     }
 

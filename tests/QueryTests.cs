@@ -46,6 +46,9 @@ namespace TDMSAPI.Tests
       var rows = await host.Json(StatusQuery("Getquerysheet", "S_APPROVED"));
       Assert.Equal($"Утверждённый {guid} S_APPROVED", string.Join(" ", rows.EnumerateArray().Single().EnumerateObject().Select(c => c.Value.GetString())));
       Assert.Equal(new[] { "Description", "GUID", "StatusName" }, rows[0].EnumerateObject().Select(c => c.Name));
+      var events = await host.Json(new { Mode = "Getquerysheet", Submode = "Q_API_APIEvents", Parameters = new[] {
+        new { Name = "from", Value = "2020-01-01T00:00:00Z" }, new { Name = "before", Value = "01.01.2100 00:00:00" }, new { Name = "descr", Value = "Создан*" } } });
+      Assert.Contains(events.EnumerateArray(), e => e.GetProperty("GUID").GetString() == guid);
 
       Assert.Equal((HttpStatusCode.NotFound, "В системе не найдена выборка с идентификатором Q_NONE"),
         await host.Api(new { Mode = "Getquerysheet", Submode = "Q_NONE", Parameters = new object[0] }));

@@ -100,7 +100,7 @@ namespace TDMSAPI.Tests
       Assert.Equal((HttpStatusCode.OK, "Пользователи успешно изменены"), await host.Api(new
       {
         Mode = "Editusers",
-        TUsers = new[] { new { SysName = sysName, FirstName = "Карл", Password = "new", Groups = new[] { new { SysName = "GROUP_ENGINEERS" } },
+        TUsers = new object[] { new { SysName = "USER_NOBODY" }, new { SysName = sysName, FirstName = "Карл", Password = "new", Groups = new[] { new { SysName = "GROUP_ENGINEERS" } },
           PositionClassifier = new { SysName = "POS_ENGINEER" }, DepartmentClassifier = new { SysName = "DEP_DESIGN" }, TAttributes = new[] { new { SysName = "A_USER_TABNUM", Value = "5" } } } }
       }));
       Assert.Equal("Карл POS_ENGINEER DEP_DESIGN GROUP_ENGINEERS 5", Summary(await User(sysName)));

@@ -55,7 +55,7 @@ namespace Tdms
     public TDMSObject Active => Items.FirstOrDefault(o => o.ActiveVersion);
   }
 
-  public record TDMSLink(bool Primary);
+  public record TDMSLink(bool Primary, TDMSObject Object);
 
   public class TDMSLinks : TDMSCollection<TDMSLink>
   {

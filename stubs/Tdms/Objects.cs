@@ -103,7 +103,7 @@ namespace Tdms
     public TDMSObjects ContentAll => new TDMSObjects(Descendants(new HashSet<TDMSObject> { this }).ToList());
     public TDMSObjects Uplinks => new TDMSObjects(Server.Objects.Where(o => o.ContentList.Contains(this)).ToList());
     public TDMSObjects ReferencedBy => new TDMSObjects(Server.Objects.Where(o => o.Attributes.Any(a => a.RefersTo(this))).ToList());
-    public TDMSLinks Links => new TDMSLinks(ContentList.Select(o => new TDMSLink(o.Parent == this)).ToList());
+    public TDMSLinks Links => new TDMSLinks(ContentList.Select(o => new TDMSLink(o.Parent == this, o)).ToList());
     public TDMSVersions Versions => new TDMSVersions(Server.Objects.Where(o => o.ObjectGuid == ObjectGuid).ToList());
     public TDMSRoles Roles => new TDMSRoles(RoleList);
 
@@ -131,6 +131,7 @@ namespace Tdms
       };
       foreach (TDMSAttribute attribute in Attributes) version.Attributes[attribute.AttributeDefName].CopyFrom(attribute);
       foreach (TDMSFile file in Files) version.Files.Add(file.FileDefName, file.FileName, (byte[])file.Data, file.WorkFileName);
+      foreach (TDMSObject holder in Server.Objects.Where(o => o.ContentList.Contains(this))) holder.ContentList[holder.ContentList.IndexOf(this)] = version;
       foreach (TDMSObject other in Versions) other.ActiveVersion = other == version;
     }
 

@@ -137,7 +137,7 @@ namespace Tdms
         ("LockUser", o => o.Locks.Values.Select(l => l.User.SysName).FirstOrDefault() ?? ""),
         ("LockTime", o => o.Locks.Values.Select(l => l.Time.ToString()).FirstOrDefault() ?? ""));
       server.Queries["Q_API_StdEvents"] = () => Events(server, (q, e) =>
-        (int)e.Type == (int)q.Parameters["etype"] && e.ObjectDefName == (string)q.Parameters["otype"]);
+        (int)e.Type == Convert.ToInt32(q.Parameters["etype"]) && e.ObjectDefName == (string)q.Parameters["otype"]);
       server.Queries["Q_API_APIEvents"] = () => Events(server, (q, e) => TDMSQuery.Like(e.Description, (string)q.Parameters["descr"]));
       server.Queries["Q_DOCUMENTS_BY_STATUS"] = () => TDMSQuery.Of(
         q => server.Objects.Where(o => o.ActiveVersion && o.ObjectDefName == "O_DOCUMENT" && o.StatusName == (string)q.Parameters["STATUS"]),
@@ -160,6 +160,10 @@ namespace Tdms
       q => server.Journal.Where(e => e.Time >= Utc(q.Parameters["from"]) && e.Time < Utc(q.Parameters["before"]) && filter(q, e)),
       ("Time", e => e.Time), ("Message", e => e.Description), ("ObjectGuid", e => e.ObjectGuid), ("GUID", e => e.GUID), ("ObjectDefName", e => e.ObjectDefName));
 
-    private static DateTime Utc(object time) => ((DateTime)time).Kind == DateTimeKind.Local ? ((DateTime)time).ToUniversalTime() : (DateTime)time;
+    private static DateTime Utc(object value)
+    {
+      var time = Convert.ToDateTime(value);
+      return time.Kind == DateTimeKind.Local ? time.ToUniversalTime() : time;
+    }
   }
 }
