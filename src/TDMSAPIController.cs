@@ -181,7 +181,7 @@ namespace TDMSAPI
                             string ext = Path.GetExtension(file.FileName.ToLower());
                             foreach (var fd in CurObject.ObjectDef.FileDefs)
                             {
-                                if (fd.Extensions.ToLower().IndexOf(ext)!=-1) 
+                                if (fd.Extensions.ToLower().Split(';', ',').Select(e => e.Trim()).Contains("*" + ext)) 
                                 {
                                     var newFile = CurObject.Files.Create(fd.SysName, filePath);
 
@@ -217,6 +217,7 @@ namespace TDMSAPI
       }
     }
 
+    [Authorize]
     [HttpPost]
     [DisableRequestSizeLimit]
     [Route("api/files1")]
@@ -701,6 +702,7 @@ namespace TDMSAPI
         }
 
         //Проставляем все значения из реквеста
+        if (tobject.TAttributes != null)
         foreach (JAttribute attr in tobject.TAttributes)
         { 
           if (newObject.Attributes.Has(attr.SysName))
@@ -1178,6 +1180,7 @@ namespace TDMSAPI
         else
         {
           curObject.Parent.Content.Remove(curObject);
+          ThisApplication.SaveChanges();
           response = "Объект удален из состава родителя";
           return StatusCode(200, response);
         }
@@ -3519,6 +3522,7 @@ namespace TDMSAPI
             }
         }
 
+    [Authorize]
         [HttpGet]
     [Route("getfile")]
     public object MastermethodGet2()
@@ -3529,6 +3533,7 @@ namespace TDMSAPI
             
             Logger.Info(abc);
             TDMSObject currobject=ThisApplication.GetObjectByGUID("{4A28D5FE-A03E-4102-AC64-656C2074060E}");
+            if (currobject == null) return StatusCode(404, "В системе не найден объект с GUID = {4A28D5FE-A03E-4102-AC64-656C2074060E}");
       
       TDMSFile file=currobject.Files.Main;
       byte[] FileData = file.Data as byte[];

@@ -108,11 +108,13 @@ namespace TDMSAPI.Tests
     }
 
     [Fact]
-    public async Task Files1_saves_the_file_under_the_name_the_code_builds()
+    public async Task Files1_saves_the_file_of_a_signed_in_user_under_the_name_the_code_builds()
     {
       string name = $"upload{Guid.NewGuid():N}.txt", saved = @"C:\Users\user1\Downloads\111\" + name;
-      var form = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes("saved")), "file", name } };
-      Assert.Equal(HttpStatusCode.OK, (await host.Send("/api/files1", form, null)).StatusCode);
+      MultipartFormDataContent Form() => new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes("saved")), "file", name } };
+      Assert.Equal(HttpStatusCode.Unauthorized, (await host.Send("/api/files1", Form(), null)).StatusCode);
+      Assert.False(File.Exists(saved));
+      Assert.Equal(HttpStatusCode.OK, (await host.Send("/api/files1", Form(), host.Token)).StatusCode);
       Assert.Equal("saved", File.ReadAllText(saved));
       File.Delete(saved);
     }
@@ -126,9 +128,12 @@ namespace TDMSAPI.Tests
     }
 
     [Fact]
-    public async Task Getfile_zips_the_sample_documents_main_file()
+    public async Task Getfile_zips_the_sample_documents_main_file_for_a_signed_in_user()
     {
-      var zip = new ZipArchive(new MemoryStream(await host.Client.GetByteArrayAsync("/getfile")));
+      Assert.Equal(HttpStatusCode.Unauthorized, (await host.Client.GetAsync("/getfile")).StatusCode);
+      using var request = new HttpRequestMessage(HttpMethod.Get, "/getfile");
+      request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", host.Token);
+      var zip = new ZipArchive(await (await host.Client.SendAsync(request)).Content.ReadAsStreamAsync());
       Assert.Equal("sample.txt", zip.Entries.Single().Name);
       Assert.Equal("Пример содержимого файла", Text(zip.Entries.Single()));
     }

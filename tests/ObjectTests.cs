@@ -113,6 +113,7 @@ namespace TDMSAPI.Tests
       var rows = Host.Attribute(created, "A_REFERENCES").GetProperty("TTableRows");
       Assert.Equal(new[] { Host.Sample + " первая", " вторая" }, rows.EnumerateArray().Select(r =>
         Host.Attribute(r, "A_REF_DOC").GetProperty("Value").GetString() + " " + Host.Attribute(r, "A_REF_NOTE").GetProperty("Value").GetString()));
+      Assert.Equal("Без атрибутов", (await host.Json(new { Mode = "Createobject", TObject = new { ObjectDefName = "O_DOCUMENT", Parent = Host.Root, Description = "Без атрибутов" } })).GetProperty("Description").GetString());
     }
 
     [Fact]
