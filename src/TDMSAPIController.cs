@@ -252,7 +252,7 @@ namespace TDMSAPI
         [HttpGet]
         public Object About()
         {
-            var aaa=new
+            var about=new
             {
              version="7.2.6",
              releaseDate=DateTime.Now.ToString("yyyy-MM-dd"),
@@ -267,7 +267,7 @@ namespace TDMSAPI
                 Encoder = System.Text.Encodings.Web.JavaScriptEncoder.Create(UnicodeRanges.All, UnicodeRanges.Cyrillic),
                 WriteIndented = true
             };
-            string json = System.Text.Json.JsonSerializer.Serialize(aaa, options);
+            string json = System.Text.Json.JsonSerializer.Serialize(about, options);
 
             return StatusCode(200, json);  
         }
@@ -337,8 +337,8 @@ namespace TDMSAPI
             using (var archive = new ZipArchive(memoryStream, ZipArchiveMode.Create, true))
             {
               
-              JFile[] todlist=tobject.TFiles;
-              foreach(JFile tfile in todlist)
+              JFile[] tfiles=tobject.TFiles;
+              foreach(JFile tfile in tfiles)
               {
                 if (curObject.Files.Has(tfile.FileName))
                 { 
@@ -527,8 +527,8 @@ namespace TDMSAPI
         };
 
 
-        var aaa = new JObjects();
-        var rrr = new JContent();
+        var objects = new JObjects();
+        var result = new JContent();
 
         string[] emplist = new string[] { };
         string json = System.Text.Json.JsonSerializer.Serialize(emplist, options);
@@ -536,27 +536,27 @@ namespace TDMSAPI
         {
           if (jrequest.TFlag)
           {
-            aaa.TObjects = new JObject[VQuery.Objects.Count]; var aak = 0;
+            objects.TObjects = new JObject[VQuery.Objects.Count]; var i = 0;
             foreach (TDMSObject ob in VQuery.Objects)
             {
-              aaa.TObjects[aak] = (JObject)WrapObject(ob.GUID);
-              aak++;
+              objects.TObjects[i] = (JObject)WrapObject(ob.GUID);
+              i++;
             }
             options = new JsonSerializerOptions
             {
               Encoder = System.Text.Encodings.Web.JavaScriptEncoder.Create(UnicodeRanges.All, UnicodeRanges.Cyrillic),
               WriteIndented = true
             };
-            json = System.Text.Json.JsonSerializer.Serialize(aaa, options);
+            json = System.Text.Json.JsonSerializer.Serialize(objects, options);
             return StatusCode(200, json);
           }
           else
           {
 
-            rrr = new JContent(); rrr.TContent = new JShortObject[VQuery.Objects.Count]; var rrk = 0;
+            result = new JContent(); result.TContent = new JShortObject[VQuery.Objects.Count]; var i = 0;
             foreach (TDMSObject obj in VQuery.Objects)
             {
-              rrr.TContent[rrk] = new JShortObject()
+              result.TContent[i] = new JShortObject()
               {
                 Description = obj.Description,
                 GUID = obj.GUID,
@@ -565,14 +565,14 @@ namespace TDMSAPI
                 StatusName = obj.StatusName,
 
               };
-              rrk++;
+              i++;
             }
             options = new JsonSerializerOptions
             {
               Encoder = System.Text.Encodings.Web.JavaScriptEncoder.Create(UnicodeRanges.All, UnicodeRanges.Cyrillic),
               WriteIndented = true
             };
-            json = System.Text.Json.JsonSerializer.Serialize(rrr, options);
+            json = System.Text.Json.JsonSerializer.Serialize(result, options);
             return StatusCode(200, json);
           }
         }
@@ -976,20 +976,20 @@ namespace TDMSAPI
         foreach (var p in new string[] { "TObjects" })
         { if ((jrequest.GetType().GetProperty(p)).GetValue(jrequest) == null) { response = "В запросе не найден параметр '" + p + "'"; return StatusCode(404, response); } }
 
-        foreach (JObject rr in jrequest.TObjects)
+        foreach (JObject jobject in jrequest.TObjects)
         {
           foreach (var p in new string[] { "GUID" })
-          { if ((rr.GetType().GetProperty(p)).GetValue(rr) == null) return StatusCode(404, "В запросе не найден параметр 'GUID'"); }
+          { if ((jobject.GetType().GetProperty(p)).GetValue(jobject) == null) return StatusCode(404, "В запросе не найден параметр 'GUID'"); }
 
-          string t_guid = rr.GUID.ToString();
+          string t_guid = jobject.GUID.ToString();
           TDMSObject t_object = ThisApplication.GetObjectByGUID(t_guid);
           if (t_object == null) return StatusCode(404, "В системе не найден объект с GUID ='" + t_guid + "'");
 
 
           //Проставляем все значения из реквеста
-          foreach (System.Reflection.PropertyInfo property in rr.GetType().GetProperties().Where(p => !Attribute.IsDefined(p, typeof(ReadOnlyAttribute))))
+          foreach (System.Reflection.PropertyInfo property in jobject.GetType().GetProperties().Where(p => !Attribute.IsDefined(p, typeof(ReadOnlyAttribute))))
           {
-            var value = rr.GetType().GetProperty(property.Name).GetValue(rr);
+            var value = jobject.GetType().GetProperty(property.Name).GetValue(jobject);
 
             if (value != null)
             {
@@ -998,9 +998,9 @@ namespace TDMSAPI
           }
 
 
-          if (rr.TAttributes != null)
+          if (jobject.TAttributes != null)
           {
-            foreach (JAttribute attr in rr.TAttributes)
+            foreach (JAttribute attr in jobject.TAttributes)
             {
               if (t_object.Attributes.Has(attr.SysName))
               {
@@ -1224,14 +1224,14 @@ namespace TDMSAPI
         TDMSObject curObject = ThisApplication.GetObjectByGUID(tobject.GUID);
         if (curObject == null) return "В системе не найден объект с GUID = " + tobject.GUID;
 
-        var rrr = new JContent();
+        var result = new JContent();
 
-        rrr.TContent = new JShortObject[curObject.Uplinks.Count]; var rrk = 0;
+        result.TContent = new JShortObject[curObject.Uplinks.Count]; var i = 0;
         foreach (TDMSObject obj in curObject.Uplinks)
         {
           TDMSLinks links = obj.Links;
           bool isprimary = links.Count(link => link.Primary && link.Object == curObject) > 0 ? true : false;
-          rrr.TContent[rrk] = new JShortObject()
+          result.TContent[i] = new JShortObject()
           {
             Primary = isprimary,
             Description = obj.Description,
@@ -1241,7 +1241,7 @@ namespace TDMSAPI
             StatusName = obj.StatusName,
 
           };
-          rrk++;
+          i++;
         }
 
 
@@ -1250,7 +1250,7 @@ namespace TDMSAPI
           Encoder = System.Text.Encodings.Web.JavaScriptEncoder.Create(UnicodeRanges.All, UnicodeRanges.Cyrillic),
           WriteIndented = true
         };
-        string json = System.Text.Json.JsonSerializer.Serialize(rrr, options);
+        string json = System.Text.Json.JsonSerializer.Serialize(result, options);
 
         // END
         return StatusCode(200, json);
@@ -1289,12 +1289,12 @@ namespace TDMSAPI
         TDMSObject curObject = ThisApplication.GetObjectByGUID(tobject.GUID);
         if (curObject == null) return "В системе не найден объект с GUID = " + tobject.GUID;
 
-        var rrr = new JContent();
+        var result = new JContent();
 
-        rrr.TContent = new JShortObject[curObject.ReferencedBy.Count]; var rrk = 0;
+        result.TContent = new JShortObject[curObject.ReferencedBy.Count]; var i = 0;
         foreach (TDMSObject obj in curObject.ReferencedBy)
         {
-          rrr.TContent[rrk] = new JShortObject()
+          result.TContent[i] = new JShortObject()
           {
             Description = obj.Description,
             GUID = obj.GUID,
@@ -1303,7 +1303,7 @@ namespace TDMSAPI
             StatusName = obj.StatusName,
 
           };
-          rrk++;
+          i++;
         }
 
 
@@ -1312,7 +1312,7 @@ namespace TDMSAPI
           Encoder = System.Text.Encodings.Web.JavaScriptEncoder.Create(UnicodeRanges.All, UnicodeRanges.Cyrillic),
           WriteIndented = true
         };
-        string json = System.Text.Json.JsonSerializer.Serialize(rrr, options);
+        string json = System.Text.Json.JsonSerializer.Serialize(result, options);
 
         // END
         return StatusCode(200, json);
@@ -1410,15 +1410,15 @@ namespace TDMSAPI
 
 
         int k = 0;
-        int thecount = curObject.Versions.Where(vv => vv.VersionDescription == tobject.VersionDescription).ToList().Count;
+        int thecount = curObject.Versions.Where(version => version.VersionDescription == tobject.VersionDescription).ToList().Count;
 
-        var rrr = new JObjects();
+        var result = new JObjects();
 
-        rrr.TObjects = new JObject[thecount];
+        result.TObjects = new JObject[thecount];
 
-        foreach (TDMSObject vv in curObject.Versions.Where(vv => vv.VersionDescription == tobject.VersionDescription))
+        foreach (TDMSObject version in curObject.Versions.Where(version => version.VersionDescription == tobject.VersionDescription))
           {
-            rrr.TObjects[k] = (JObject)WrapObject(vv.GUID);
+            result.TObjects[k] = (JObject)WrapObject(version.GUID);
             k++;
           }
         
@@ -1430,7 +1430,7 @@ namespace TDMSAPI
           Encoder = System.Text.Encodings.Web.JavaScriptEncoder.Create(UnicodeRanges.All, UnicodeRanges.Cyrillic),
           WriteIndented = true
         };
-        string json = System.Text.Json.JsonSerializer.Serialize(rrr, options);
+        string json = System.Text.Json.JsonSerializer.Serialize(result, options);
 
 
         return StatusCode(200, json);
@@ -1470,23 +1470,23 @@ namespace TDMSAPI
         TDMSQuery query = ThisApplication.CreateQuery();
 
         
-        foreach (JCondition wtc in tconditions.Where(wtc => wtc.Type == "ObjectDef"))
+        foreach (JCondition condition in tconditions.Where(condition => condition.Type == "ObjectDef"))
         {
-          query.AddCondition(TDMSQueryConditionType.tdmQueryConditionObjectDef, wtc.Value, null);
+          query.AddCondition(TDMSQueryConditionType.tdmQueryConditionObjectDef, condition.Value, null);
         }
 
        
 
-        foreach (JCondition wtc in tconditions.Where(wtc => wtc.Type == "Attribute"))
+        foreach (JCondition condition in tconditions.Where(condition => condition.Type == "Attribute"))
         {
-          query.AddCondition(TDMSQueryConditionType.tdmQueryConditionAttribute, wtc.Value ?? "", wtc.SysName);
+          query.AddCondition(TDMSQueryConditionType.tdmQueryConditionAttribute, condition.Value ?? "", condition.SysName);
         }
-        foreach (JCondition wtc in tconditions.Where(wtc => wtc.Type == "Property"))
+        foreach (JCondition condition in tconditions.Where(condition => condition.Type == "Property"))
         {
           object templateid;
-          Enum.TryParse(typeof(TDMSQueryConditionType), "tdmQueryCondition" + wtc.SysName, out templateid);
+          Enum.TryParse(typeof(TDMSQueryConditionType), "tdmQueryCondition" + condition.SysName, out templateid);
 
-          query.AddCondition((TDMSQueryConditionType)templateid, wtc.Value, null);
+          query.AddCondition((TDMSQueryConditionType)templateid, condition.Value, null);
         }
 
 
@@ -1498,30 +1498,30 @@ namespace TDMSAPI
         {
           if (jrequest.TFlag)
           {
-            var rrr = new JObjects();
-            rrr.TObjects = new JObject[objects.Count]; var rrk = 0;
+            var result = new JObjects();
+            result.TObjects = new JObject[objects.Count]; var i = 0;
             foreach (TDMSObject obj in objects)
             {
-              rrr.TObjects[rrk] = (JObject)WrapObject(obj.GUID);
-              rrk++;
+              result.TObjects[i] = (JObject)WrapObject(obj.GUID);
+              i++;
             }
             var options = new JsonSerializerOptions
             {
               Encoder = System.Text.Encodings.Web.JavaScriptEncoder.Create(UnicodeRanges.All, UnicodeRanges.Cyrillic),
               WriteIndented = true
             };
-            json = System.Text.Json.JsonSerializer.Serialize(rrr, options);
+            json = System.Text.Json.JsonSerializer.Serialize(result, options);
 
             return StatusCode(200, json);
           }
           else
           {
-            var rrr = new JContent();
+            var result = new JContent();
 
-            rrr.TContent = new JShortObject[objects.Count]; var rrk = 0;
+            result.TContent = new JShortObject[objects.Count]; var i = 0;
             foreach (TDMSObject obj in objects)
             {
-              rrr.TContent[rrk] = new JShortObject()
+              result.TContent[i] = new JShortObject()
               {
                 Description = obj.Description,
                 GUID = obj.GUID,
@@ -1530,14 +1530,14 @@ namespace TDMSAPI
                 StatusName = obj.StatusName,
 
               };
-              rrk++;
+              i++;
             }
             var options = new JsonSerializerOptions
             {
               Encoder = System.Text.Encodings.Web.JavaScriptEncoder.Create(UnicodeRanges.All, UnicodeRanges.Cyrillic),
               WriteIndented = true
             };
-            json = System.Text.Json.JsonSerializer.Serialize(rrr, options);
+            json = System.Text.Json.JsonSerializer.Serialize(result, options);
 
             return StatusCode(200, json);
           }
@@ -1589,8 +1589,8 @@ namespace TDMSAPI
         recepients.Add(ThisApplication.CurrentUser);
         foreach (var recepient in jmail.To)
         {
-          TDMSUser rrr = ThisApplication.Users.First(user => user.SysName == recepient);
-          recepients.Add(rrr);
+          TDMSUser recepientUser = ThisApplication.Users.First(user => user.SysName == recepient);
+          recepients.Add(recepientUser);
         }
 
         foreach (var attach in jmail.AttachmentObjects)
@@ -1666,30 +1666,30 @@ namespace TDMSAPI
 
         if (jrequest.TFlag)
         {
-          var rrr = new JObjects();
-          rrr.TObjects = new JObject[curObject.Content.Count]; var rrk = 0;
+          var result = new JObjects();
+          result.TObjects = new JObject[curObject.Content.Count]; var i = 0;
           foreach (TDMSObject obj in curObject.Content)
           {
-            rrr.TObjects[rrk] = (JObject)WrapObject(obj.GUID);
-            rrk++;
+            result.TObjects[i] = (JObject)WrapObject(obj.GUID);
+            i++;
           }
           var options = new JsonSerializerOptions
           {
             Encoder = System.Text.Encodings.Web.JavaScriptEncoder.Create(UnicodeRanges.All, UnicodeRanges.Cyrillic),
             WriteIndented = true
           };
-          string json = System.Text.Json.JsonSerializer.Serialize(rrr, options);
+          string json = System.Text.Json.JsonSerializer.Serialize(result, options);
 
           return StatusCode(200, json);
         }
         else
         {
-          var rrr = new JContent();
+          var result = new JContent();
 
-          rrr.TContent = new JShortObject[curObject.Content.Count]; var rrk = 0;
+          result.TContent = new JShortObject[curObject.Content.Count]; var i = 0;
           foreach (TDMSObject obj in curObject.Content)
           {
-            rrr.TContent[rrk] = new JShortObject()
+            result.TContent[i] = new JShortObject()
             {
               Description = obj.Description,
               GUID = obj.GUID,
@@ -1698,14 +1698,14 @@ namespace TDMSAPI
               StatusName = obj.StatusName,
 
             };
-            rrk++;
+            i++;
           }
           var options = new JsonSerializerOptions
           {
             Encoder = System.Text.Encodings.Web.JavaScriptEncoder.Create(UnicodeRanges.All, UnicodeRanges.Cyrillic),
             WriteIndented = true
           };
-          string json = System.Text.Json.JsonSerializer.Serialize(rrr, options);
+          string json = System.Text.Json.JsonSerializer.Serialize(result, options);
 
           return StatusCode(200, json);
         }
@@ -1752,19 +1752,19 @@ namespace TDMSAPI
 
         if (jrequest.TFlag)
         {
-          var rrr = curObject.ContentAll.AsEnumerable().Select(ob => (JObject)WrapObject(ob.GUID));
+          var result = curObject.ContentAll.AsEnumerable().Select(ob => (JObject)WrapObject(ob.GUID));
           var options = new JsonSerializerOptions
           {
             Encoder = System.Text.Encodings.Web.JavaScriptEncoder.Create(UnicodeRanges.All, UnicodeRanges.Cyrillic),
             WriteIndented = true
           };
-          string json = System.Text.Json.JsonSerializer.Serialize(rrr, options);
+          string json = System.Text.Json.JsonSerializer.Serialize(result, options);
 
           return StatusCode(200, json);
         }
         else
         {
-          var rrr = curObject.ContentAll.AsEnumerable().Select(obj =>
+          var result = curObject.ContentAll.AsEnumerable().Select(obj =>
           new JShortObject()
           {
             Description = obj.Description,
@@ -1778,7 +1778,7 @@ namespace TDMSAPI
             Encoder = System.Text.Encodings.Web.JavaScriptEncoder.Create(UnicodeRanges.All, UnicodeRanges.Cyrillic),
             WriteIndented = true
           };
-          string json = System.Text.Json.JsonSerializer.Serialize(rrr, options);
+          string json = System.Text.Json.JsonSerializer.Serialize(result, options);
 
           return StatusCode(200, json);
         }
@@ -2257,10 +2257,10 @@ namespace TDMSAPI
 
 
         string user = "";
-        JUser abcuser = jrequest?.TUser;
-        if (abcuser != null)
+        JUser tuser = jrequest?.TUser;
+        if (tuser != null)
         {
-          user = abcuser?.SysName ?? ThisApplication.CurrentUser.SysName;
+          user = tuser?.SysName ?? ThisApplication.CurrentUser.SysName;
         }
         
         var cu = ThisApplication.Users[user];
@@ -2416,12 +2416,12 @@ namespace TDMSAPI
       try
       {
         // ACTION
-        JUser[] ress = jrequest.TUsers;
-        if (ress == null) return StatusCode(404, "В запросе не найден параметр 'TUsers'");
+        JUser[] tusers = jrequest.TUsers;
+        if (tusers == null) return StatusCode(404, "В запросе не найден параметр 'TUsers'");
 
         List<string> created = new List<string>();
 
-        foreach (JUser usert in ress)
+        foreach (JUser usert in tusers)
         {
           TDMSUser t_cu = ThisApplication.Users.Create();
           ThisApplication.SaveChanges();
@@ -2474,14 +2474,14 @@ namespace TDMSAPI
 
 
 
-        var lLogin = Functions.Translito(juser.LastName + juser.FirstName);
-        var llLogin = lLogin;
+        var baseLogin = Functions.Translito(juser.LastName + juser.FirstName);
+        var login = baseLogin;
 
 
         for (int i = 1; i <= 10; i++)
         {
-          if (ThisApplication.Users.GetUserByLogin(llLogin) != null) 
-            llLogin = lLogin + i.ToString();
+          if (ThisApplication.Users.GetUserByLogin(login) != null) 
+            login = baseLogin + i.ToString();
         }
 
 
@@ -2490,7 +2490,7 @@ namespace TDMSAPI
 
 
         t_cu.ChangePassword(juser.Password);
-        t_cu.Login = llLogin;
+        t_cu.Login = login;
         t_cu.FirstName = juser.FirstName;
         t_cu.LastName = juser.LastName;
         t_cu.MiddleName = juser.MiddleName;
@@ -2567,7 +2567,7 @@ namespace TDMSAPI
           }
         }
 
-        IEnumerable<JUser> ccc = useritems.Select(usert => (JUser)WrapUser(usert.SysName));
+        IEnumerable<JUser> users = useritems.Select(usert => (JUser)WrapUser(usert.SysName));
 
 
 
@@ -2579,7 +2579,7 @@ namespace TDMSAPI
           Encoder = System.Text.Encodings.Web.JavaScriptEncoder.Create(UnicodeRanges.All, UnicodeRanges.Cyrillic),
           WriteIndented = true
         };
-        string json = System.Text.Json.JsonSerializer.Serialize(ccc, options);
+        string json = System.Text.Json.JsonSerializer.Serialize(users, options);
 
 
         return StatusCode(200, json);
@@ -2650,7 +2650,7 @@ namespace TDMSAPI
         string[] groups = juser.Groups?.Select(g => g.SysName).ToArray();
         
 
-        var ccc = ThisApplication.Users
+        var users = ThisApplication.Users
           .Where(user =>
           {
             if (user != null)
@@ -2670,7 +2670,7 @@ namespace TDMSAPI
           Encoder = System.Text.Encodings.Web.JavaScriptEncoder.Create(UnicodeRanges.All, UnicodeRanges.Cyrillic),
           WriteIndented = true
         };
-        string json = System.Text.Json.JsonSerializer.Serialize(ccc, options);
+        string json = System.Text.Json.JsonSerializer.Serialize(users, options);
 
         return StatusCode(200, json);
       }
@@ -2686,13 +2686,13 @@ namespace TDMSAPI
       try
       {
 
-        JUser[] ress = jrequest.TUsers;
-        if (ress == null)
+        JUser[] tusers = jrequest.TUsers;
+        if (tusers == null)
         {
           return StatusCode(404, "В запросе не найден параметр 'TUsers'");
         }
 
-        foreach (JUser usert in ress)
+        foreach (JUser usert in tusers)
         {
           string t_login = usert.SysName;
           if (t_login == null)
@@ -2930,18 +2930,18 @@ namespace TDMSAPI
 
         foreach (System.Reflection.PropertyInfo property in _curObject.GetType().GetProperties())
         {
-          System.Reflection.PropertyInfo property1 = curObject.GetType().GetProperty(property.Name);
-          if (property1 != null)
+          System.Reflection.PropertyInfo sourceProperty = curObject.GetType().GetProperty(property.Name);
+          if (sourceProperty != null)
           {
-            var valuecur = property1.GetValue(curObject);
+            var valuecur = sourceProperty.GetValue(curObject);
 
-            switch (property1.PropertyType.Name)
+            switch (sourceProperty.PropertyType.Name)
             {
               case "TDMSObject":
                 TDMSObject valuecurobject = (TDMSObject)valuecur;
                 if (valuecurobject != null)
                 {
-                  _curObject.GetType().GetProperty(property1.Name).SetValue(_curObject, valuecurobject.GUID);
+                  _curObject.GetType().GetProperty(sourceProperty.Name).SetValue(_curObject, valuecurobject.GUID);
                 }
                 break;
 
@@ -2949,35 +2949,35 @@ namespace TDMSAPI
                 TDMSUser valuecurUser = (TDMSUser)valuecur;
                 if (valuecurUser != null)
                 {
-                  _curObject.GetType().GetProperty(property1.Name).SetValue(_curObject, WrapUser(valuecurUser.SysName));
+                  _curObject.GetType().GetProperty(sourceProperty.Name).SetValue(_curObject, WrapUser(valuecurUser.SysName));
                 }
                 break;
 
               case "Boolean":
-                _curObject.GetType().GetProperty(property1.Name).SetValue(_curObject, (Boolean?)valuecur);
+                _curObject.GetType().GetProperty(sourceProperty.Name).SetValue(_curObject, (Boolean?)valuecur);
                 break;
 
               default:
-                _curObject.GetType().GetProperty(property1.Name).SetValue(_curObject, valuecur != null ? valuecur.ToString() : null);
+                _curObject.GetType().GetProperty(sourceProperty.Name).SetValue(_curObject, valuecur != null ? valuecur.ToString() : null);
                 break;
             }
           }
         }
-        int iii = 0;
+        int i = 0;
         _curObject.TAttributes = new JAttribute[curObject.Attributes.Count];
         foreach (TDMSAttribute attribute in curObject.Attributes)
         {
-          _curObject.TAttributes[iii] = (JAttribute)WrapAttribute(attribute); iii++;
+          _curObject.TAttributes[i] = (JAttribute)WrapAttribute(attribute); i++;
         }
-        iii = 0;
+        i = 0;
         TDMSVersions curv = curObject.Versions;
         _curObject.TVersions = new JVersion[curv.Count];
 
 
         foreach (TDMSObject obj in curv)
         {
-          _curObject.TVersions[iii] = new JVersion() { VersionDescription = obj.VersionDescription, VersionName = obj.VersionName, GUID = obj.GUID };
-          iii++;
+          _curObject.TVersions[i] = new JVersion() { VersionDescription = obj.VersionDescription, VersionName = obj.VersionName, GUID = obj.GUID };
+          i++;
         }
 
 
@@ -3002,18 +3002,18 @@ namespace TDMSAPI
 
                 foreach (System.Reflection.PropertyInfo property in _curObject.GetType().GetProperties())
                 {
-                    System.Reflection.PropertyInfo property1 = curObject.GetType().GetProperty(property.Name);
-                    if (property1 != null)
+                    System.Reflection.PropertyInfo sourceProperty = curObject.GetType().GetProperty(property.Name);
+                    if (sourceProperty != null)
                     {
-                        var valuecur = property1.GetValue(curObject);
+                        var valuecur = sourceProperty.GetValue(curObject);
 
-                        switch (property1.PropertyType.Name)
+                        switch (sourceProperty.PropertyType.Name)
                         {
                             case "TDMSObject":
                                 TDMSObject? valuecurobject = (TDMSObject?)valuecur;
                                 if (valuecurobject != null)
                                 {
-                                    _curObject.GetType().GetProperty(property1.Name).SetValue(_curObject, valuecurobject.GUID);
+                                    _curObject.GetType().GetProperty(sourceProperty.Name).SetValue(_curObject, valuecurobject.GUID);
                                 }
                                 break;
 
@@ -3021,35 +3021,35 @@ namespace TDMSAPI
                                 TDMSUser valuecurUser = (TDMSUser)valuecur;
                                 if (valuecurUser != null)
                                 {
-                                    _curObject.GetType().GetProperty(property1.Name).SetValue(_curObject, WrapUser(valuecurUser.SysName));
+                                    _curObject.GetType().GetProperty(sourceProperty.Name).SetValue(_curObject, WrapUser(valuecurUser.SysName));
                                 }
                                 break;
 
                             case "Boolean":
-                                _curObject.GetType().GetProperty(property1.Name).SetValue(_curObject, (Boolean?)valuecur);
+                                _curObject.GetType().GetProperty(sourceProperty.Name).SetValue(_curObject, (Boolean?)valuecur);
                                 break;
 
                             default:
-                                _curObject.GetType().GetProperty(property1.Name).SetValue(_curObject, valuecur != null ? valuecur.ToString() : null);
+                                _curObject.GetType().GetProperty(sourceProperty.Name).SetValue(_curObject, valuecur != null ? valuecur.ToString() : null);
                                 break;
                         }
                     }
                 }
-                int iii = 0;
+                int i = 0;
                 _curObject.TAttributes = new JAttribute[curObject.Attributes.Count];
                 foreach (TDMSAttribute attribute in curObject.Attributes)
                 {
-                    _curObject.TAttributes[iii] = (JAttribute)WrapAttribute(attribute); iii++;
+                    _curObject.TAttributes[i] = (JAttribute)WrapAttribute(attribute); i++;
                 }
-                iii = 0;
+                i = 0;
                 TDMSVersions curv = curObject.Versions;
                 _curObject.TVersions = new JVersion[curv.Count];
 
 
                 foreach (TDMSObject obj in curv)
                 {
-                    _curObject.TVersions[iii] = new JVersion() { VersionDescription = obj.VersionDescription, VersionName = obj.VersionName, GUID = obj.GUID, VersionCreateTime = obj?.VersionCreateTime?.ToString()};
-                    iii++;
+                    _curObject.TVersions[i] = new JVersion() { VersionDescription = obj.VersionDescription, VersionName = obj.VersionName, GUID = obj.GUID, VersionCreateTime = obj?.VersionCreateTime?.ToString()};
+                    i++;
                 }
 
 
@@ -3101,34 +3101,34 @@ namespace TDMSAPI
             break;
 
           case TDMSDataType.tdmObjectTypeTableMultiple:
-            TDMSTableAttribute ff = attribute.Rows;
-            int zzz = ff.Count;
-            if (zzz != 0)
+            TDMSTableAttribute rows = attribute.Rows;
+            int rowCount = rows.Count;
+            if (rowCount != 0)
             {
-              int vvv = attribute.Rows[0].Attributes.Count;
+              int columnCount = attribute.Rows[0].Attributes.Count;
 
               JAttribute _multiplettableattribute = new JAttribute();
               _multiplettableattribute.SysName = attribute.AttributeDefName;
               _multiplettableattribute.Type = attribute.Type.ToString();
 
-              _multiplettableattribute.TTableRows = new JTableRow[zzz];
+              _multiplettableattribute.TTableRows = new JTableRow[rowCount];
               _attribute = _multiplettableattribute;
 
-              int kkk = 0;
-              foreach (TDMSTableAttributeRow table in attribute.Rows)
+              int i = 0;
+              foreach (TDMSTableAttributeRow row in attribute.Rows)
               {
-                JTableRow fdfd = new JTableRow();
-                fdfd.TAttributes = new JAttribute[vvv];
+                JTableRow tableRow = new JTableRow();
+                tableRow.TAttributes = new JAttribute[columnCount];
 
-                int ttt = 0;
+                int j = 0;
 
-                foreach (TDMSAttribute mmm in table.Attributes)
+                foreach (TDMSAttribute cell in row.Attributes)
                 {
-                  fdfd.TAttributes[ttt] = (JAttribute)WrapAttribute(mmm);
-                  ttt++;
+                  tableRow.TAttributes[j] = (JAttribute)WrapAttribute(cell);
+                  j++;
                 }
-                _multiplettableattribute.TTableRows[kkk] = fdfd;
-                kkk++;
+                _multiplettableattribute.TTableRows[i] = tableRow;
+                i++;
               }
             }
             else
@@ -3164,30 +3164,30 @@ namespace TDMSAPI
 
         foreach (System.Reflection.PropertyInfo property in _jot.GetType().GetProperties())
         {
-          System.Reflection.PropertyInfo property1 = ot.GetType().GetProperty(property.Name);
-          if (property1 != null)
+          System.Reflection.PropertyInfo sourceProperty = ot.GetType().GetProperty(property.Name);
+          if (sourceProperty != null)
           {
 
-            int kkk;
-            switch (property1.PropertyType.Name)
+            int i;
+            switch (sourceProperty.PropertyType.Name)
             {
               case "TDMSFileDefs":
-                TDMSFileDefs dd = (TDMSFileDefs)(property1.GetValue(ot));
-                _jot.FileDefs = new JFileDef[dd.Count]; kkk = 0;
-                foreach (TDMSFileDef t_fdsdf in dd)
+                TDMSFileDefs fileDefs = (TDMSFileDefs)(sourceProperty.GetValue(ot));
+                _jot.FileDefs = new JFileDef[fileDefs.Count]; i = 0;
+                foreach (TDMSFileDef fileDef in fileDefs)
                 {
-                  _jot.FileDefs[kkk] = new JFileDef() { Description = t_fdsdf.Description, Extensions = t_fdsdf.Extensions, Sysname = t_fdsdf.SysName };
-                  kkk++;
+                  _jot.FileDefs[i] = new JFileDef() { Description = fileDef.Description, Extensions = fileDef.Extensions, Sysname = fileDef.SysName };
+                  i++;
                 }
                 break;
 
               case "TDMSStatuses":
-                TDMSStatuses ss = (TDMSStatuses)(property1.GetValue(ot));
-                _jot.Statuses = new JStatus[ss.Count]; kkk = 0;
-                foreach (TDMSStatus t_stat1 in ss)
+                TDMSStatuses statuses = (TDMSStatuses)(sourceProperty.GetValue(ot));
+                _jot.Statuses = new JStatus[statuses.Count]; i = 0;
+                foreach (TDMSStatus status in statuses)
                 {
-                  _jot.Statuses[kkk] = new JStatus() { Description = t_stat1.Description, SysName = t_stat1.SysName };
-                  kkk++;
+                  _jot.Statuses[i] = new JStatus() { Description = status.Description, SysName = status.SysName };
+                  i++;
                 }
                 break;
 
@@ -3310,11 +3310,11 @@ namespace TDMSAPI
           };
         }
 
-        int iii = 0;
+        int i = 0;
         _curUser.TAttributes = new JAttribute[curUser.Attributes.Count];
         foreach (TDMSAttribute attribute in curUser.Attributes)
         {
-          _curUser.TAttributes[iii] = (JAttribute)WrapAttribute(attribute); iii++;
+          _curUser.TAttributes[i] = (JAttribute)WrapAttribute(attribute); i++;
         }
         _curUser.Groups = curUser.Groups.Select(g => new JGroup() { SysName = g.SysName, Description = g.Description }).ToArray();
 
@@ -3348,10 +3348,10 @@ namespace TDMSAPI
             tokenRequest.Credentials=CredentialCache.DefaultNetworkCredentials;
             WebResponse response = tokenRequest.GetResponse();
             StreamReader reader=new StreamReader(response.GetResponseStream());
-            var ff=reader.ReadToEnd();
+            var token=reader.ReadToEnd();
             reader.Close();          
 
-            return StatusCode(200, ff);
+            return StatusCode(200, token);
 
         }
         
@@ -3415,20 +3415,20 @@ namespace TDMSAPI
                 
                 foreach (System.Reflection.PropertyInfo property in _curObject.GetType().GetProperties())
                 {
-                    System.Reflection.PropertyInfo property1 = curObject.GetType().GetProperty(property.Name);
-                    if (property1 != null)
+                    System.Reflection.PropertyInfo sourceProperty = curObject.GetType().GetProperty(property.Name);
+                    if (sourceProperty != null)
                     {
 
 
-                        var valuecur = property1.GetValue(curObject);
+                        var valuecur = sourceProperty.GetValue(curObject);
 
-                        switch (property1.PropertyType.Name)
+                        switch (sourceProperty.PropertyType.Name)
                         {
                             case "TDMSObject":
                                 TDMSObject? valuecurobject = (TDMSObject?)valuecur;
                                 if (valuecurobject != null)
                                 {
-                                    _curObject.GetType().GetProperty(property1.Name).SetValue(_curObject, valuecurobject.GUID);
+                                    _curObject.GetType().GetProperty(sourceProperty.Name).SetValue(_curObject, valuecurobject.GUID);
                                 }
                                 break;
 
@@ -3440,22 +3440,22 @@ namespace TDMSAPI
                                     user.SysName = valuecurUser.SysName;
                                     user.Description = valuecurUser.Description;
                                     user.Login= valuecurUser.Login;
-                                    _curObject.GetType().GetProperty(property1.Name).SetValue(_curObject, user);
+                                    _curObject.GetType().GetProperty(sourceProperty.Name).SetValue(_curObject, user);
                                 }
                                 break;
 
                             case "Boolean":
-                                _curObject.GetType().GetProperty(property1.Name).SetValue(_curObject, (Boolean?)valuecur);
+                                _curObject.GetType().GetProperty(sourceProperty.Name).SetValue(_curObject, (Boolean?)valuecur);
                                 break;
 
                             default:
-                                _curObject.GetType().GetProperty(property1.Name).SetValue(_curObject, valuecur.ToString());
+                                _curObject.GetType().GetProperty(sourceProperty.Name).SetValue(_curObject, valuecur.ToString());
                                 break;
                         }
                     }
                 }
 
-                int iii = 0;
+                int i = 0;
 
 
                 _curObject.TAttributes = new JAttribute[curObject.Attributes.Count];
@@ -3463,8 +3463,8 @@ namespace TDMSAPI
                 {
                     if (attribute.Value == null)
                     {
-                        _curObject.TAttributes[iii] = new JAttribute() { SysName = attribute.AttributeDefName, Value = "", Type=attribute.Type.ToString() };
-                        iii++; continue;
+                        _curObject.TAttributes[i] = new JAttribute() { SysName = attribute.AttributeDefName, Value = "", Type=attribute.Type.ToString() };
+                        i++; continue;
                     }
                     
                     switch (attribute.Type)
@@ -3473,33 +3473,33 @@ namespace TDMSAPI
                         case TDMSDataType.tdmBoolean:
                         case TDMSDataType.tdmDateTime:
                         case TDMSDataType.tdmMemo:
-                            _curObject.TAttributes[iii] = new JAttribute() { SysName = attribute.AttributeDefName, Value = attribute.Value.ToString(), Type = attribute.Type.ToString() };
-                            iii++;
+                            _curObject.TAttributes[i] = new JAttribute() { SysName = attribute.AttributeDefName, Value = attribute.Value.ToString(), Type = attribute.Type.ToString() };
+                            i++;
                             break;
 
                         case TDMSDataType.tdmObjectTypeTable:
                             TDMSObject Object = attribute.Object;
-                            _curObject.TAttributes[iii] = new JAttribute() { SysName = attribute.AttributeDefName, Value = Object.GUID, Type = attribute.Type.ToString() };
-                            iii++;
+                            _curObject.TAttributes[i] = new JAttribute() { SysName = attribute.AttributeDefName, Value = Object.GUID, Type = attribute.Type.ToString() };
+                            i++;
                             break;
 
                         case TDMSDataType.tdmUserTypeTable:
                             TDMSUser User = attribute.User;
-                            _curObject.TAttributes[iii] = new JAttribute() { SysName = attribute.AttributeDefName, Value = User.SysName, Type = attribute.Type.ToString() };
-                            iii++;
+                            _curObject.TAttributes[i] = new JAttribute() { SysName = attribute.AttributeDefName, Value = User.SysName, Type = attribute.Type.ToString() };
+                            i++;
                             break;
 
                         case TDMSDataType.tdmDouble:
                         case TDMSDataType.tdmString:
-                            _curObject.TAttributes[iii] = new JAttribute() { SysName = attribute.AttributeDefName, Value = attribute.Value, Type = attribute.Type.ToString() };
-                            iii++;
+                            _curObject.TAttributes[i] = new JAttribute() { SysName = attribute.AttributeDefName, Value = attribute.Value, Type = attribute.Type.ToString() };
+                            i++;
                             break;
 
                         case TDMSDataType.tdmClassifier:
                         case TDMSDataType.tdmStorageType:
                             TDMSClassifier Classifier = attribute.Classifier;
-                            _curObject.TAttributes[iii] = new JAttribute() { SysName = attribute.AttributeDefName, Value = Classifier.SysName, Type = attribute.Type.ToString() };
-                            iii++;
+                            _curObject.TAttributes[i] = new JAttribute() { SysName = attribute.AttributeDefName, Value = Classifier.SysName, Type = attribute.Type.ToString() };
+                            i++;
                             break;
                     }
                 }
@@ -3538,8 +3538,8 @@ namespace TDMSAPI
       TDMSFile file=currobject.Files.Main;
       byte[] FileData = file.Data as byte[];
       Logger.Info(file.FileName);
-      string par= System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-      Logger.Info(par);
+      string assemblyFolder= System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+      Logger.Info(assemblyFolder);
       
 
       byte[] filed;
@@ -3634,9 +3634,9 @@ namespace TDMSAPI
             {
                 return false;
             }
-            var regex1 = new Regex(@"^\s*extern\s+" + Regex.Escape(ExternFunctionName) + @"(?!\w)",
+            var regex = new Regex(@"^\s*extern\s+" + Regex.Escape(ExternFunctionName) + @"(?!\w)",
                 RegexOptions.Multiline | RegexOptions.IgnoreCase);
-            if (regex1.IsMatch(externText))
+            if (regex.IsMatch(externText))
             {
                 return true;
             }
@@ -3672,7 +3672,7 @@ namespace TDMSAPI
             if (APIEventFilters.Length == 0) throw new ArgumentException("Не задан ни один фильтр для отбора событий");
             if (APIEventFilters.Any(f => string.IsNullOrWhiteSpace(f.Type))) throw new ArgumentException("Не задан тип события в фильтре отбора событий");
             var regex = new Regex(@"^(?<etype>[^\s@]{3,})(@(?<otype>.+))?$");
-            var eo = APIEventFilters.SelectMany((f) => {
+            var events = APIEventFilters.SelectMany((f) => {
                 var matches = regex.Match(f.Type);
                 if (!matches.Success) throw new ArgumentException("Некорректный идентификатор типа события: " + f.Type);
 
@@ -3728,7 +3728,7 @@ namespace TDMSAPI
 
                 return EventGenerator(sheet, etype, prefix, this);
             });
-            return eo.ToArray();
+            return events.ToArray();
         }
 
         private TDMSApplication TA
@@ -3805,11 +3805,11 @@ namespace TDMSAPI
             object[] prms;
             if (Params != null)
             {
-                var mpa = Method.GetParameters();
-                prms = new object[mpa.Length];
-                for (int i = 0; i < mpa.Length; i++)
+                var parameters = Method.GetParameters();
+                prms = new object[parameters.Length];
+                for (int i = 0; i < parameters.Length; i++)
                 {
-                    var p = mpa[i];
+                    var p = parameters[i];
                     var v = Params.FirstOrDefault(jp => jp.Name.ToLower() == p.Name.ToLower());
                     if (v is null)
                         prms[i] = System.Type.Missing;
