@@ -708,19 +708,18 @@ namespace TDMSAPI
           if (newObject.Attributes.Has(attr.SysName))
           {
             var CurAttr = newObject.Attributes[attr.SysName];
-            dynamic _value;
             switch (CurAttr.Type)
             {
               case TDMSDataType.tdmObjectTypeTable:
                 if (string.IsNullOrEmpty(attr.Value.ToString())) { newObject.Attributes[attr.SysName].Value = ""; break; }
                 TDMSObject ObjectFM = ThisApplication.GetObjectByGUID(attr.Value.ToString());
-                if (CurAttr.Value == null) CurAttr.Value = _value = ObjectFM;
+                if (CurAttr.Value == null) CurAttr.Value = ObjectFM;
                 break;
 
               case TDMSDataType.tdmUserTypeTable:
                 if (string.IsNullOrEmpty(attr.Value.ToString())) { newObject.Attributes[attr.SysName].Value = ""; break; }
                 TDMSUser userFM = ThisApplication.Users.Where(user => user.SysName == attr.Value.ToString()).First();
-                if (CurAttr.Value == null) CurAttr.Value = _value = userFM;
+                if (CurAttr.Value == null) CurAttr.Value = userFM;
                 break;
 
               case TDMSDataType.tdmDateTime:
@@ -741,7 +740,7 @@ namespace TDMSAPI
               case TDMSDataType.tdmStorageType:
                 if (string.IsNullOrEmpty(attr.Value.ToString())) { newObject.Attributes[attr.SysName].Value = ""; break; }
                 TDMSClassifier classifier = ThisApplication.Classifiers.FindBySysId(attr.Value.ToString());
-                if (CurAttr.Value == null) CurAttr.Value = _value = classifier;
+                if (CurAttr.Value == null) CurAttr.Value = classifier;
                 break;
 
               case TDMSDataType.tdmObjectTypeTableMultiple:
@@ -758,13 +757,13 @@ namespace TDMSAPI
                       case TDMSDataType.tdmObjectTypeTable:
                         if (string.IsNullOrEmpty(att.Value.ToString())) { newrow.Attributes[att.SysName].Value = ""; break; }
                         TDMSObject ObjectFMT = ThisApplication.GetObjectByGUID(att.Value.ToString());
-                        if (CurTAttribute.Value == null) CurTAttribute.Value = _value = ObjectFMT;
+                        if (CurTAttribute.Value == null) CurTAttribute.Value = ObjectFMT;
                         break;
 
                       case TDMSDataType.tdmUserTypeTable:
                         if (string.IsNullOrEmpty(att.Value.ToString())) { newrow.Attributes[att.SysName].Value = ""; break; }
                         TDMSUser userFMT = ThisApplication.Users.Where(user => user.SysName == att.Value.ToString()).First();
-                        if (CurTAttribute.Value == null) CurTAttribute.Value = _value = userFMT;
+                        if (CurTAttribute.Value == null) CurTAttribute.Value = userFMT;
                         break;
 
                       case TDMSDataType.tdmDateTime:
@@ -784,7 +783,7 @@ namespace TDMSAPI
                       case TDMSDataType.tdmClassifier:
                         if (string.IsNullOrEmpty(att.Value.ToString())) { newrow.Attributes[att.SysName].Value = ""; break; }
                         TDMSClassifier t_classifier = ThisApplication.Classifiers.FindBySysId(att.Value.ToString());
-                        if (CurTAttribute.Value == null) CurTAttribute.Value = _value = t_classifier;
+                        if (CurTAttribute.Value == null) CurTAttribute.Value = t_classifier;
                         break;
 
                       case TDMSDataType.tdmObjectTypeTableMultiple:
@@ -862,19 +861,18 @@ namespace TDMSAPI
             if (t_object.Attributes.Has(attr.SysName))
             {
               var t_att = t_object.Attributes[attr.SysName];
-              dynamic _value;
               switch (t_att.Type)
               {
                 case TDMSDataType.tdmObjectTypeTable:
                   if (string.IsNullOrEmpty(attr.Value.ToString())) { t_object.Attributes[attr.SysName].Value = ""; break; }
                   TDMSObject ObjectFM = ThisApplication.GetObjectByGUID(attr.Value.ToString());
-                  t_att.Value = _value = ObjectFM;
+                  t_att.Value = ObjectFM;
                   break;
 
                 case TDMSDataType.tdmUserTypeTable:
                   if (string.IsNullOrEmpty(attr.Value.ToString())) { t_object.Attributes[attr.SysName].Value = ""; break; }
                   TDMSUser userFM = ThisApplication.Users.Where(user => user.SysName == attr.Value.ToString()).First();
-                  t_att.Value = _value = userFM;
+                  t_att.Value = userFM;
                   break;
 
                 case TDMSDataType.tdmDateTime:
@@ -893,7 +891,7 @@ namespace TDMSAPI
                 case TDMSDataType.tdmStorageType:
                   if (string.IsNullOrEmpty(attr.Value.ToString())) { t_object.Attributes[attr.SysName].Value = ""; break; }
                   TDMSClassifier classifier = ThisApplication.Classifiers.FindBySysId(attr.Value.ToString());
-                  t_att.Value = _value = classifier;
+                  t_att.Value = classifier;
                   break;
 
                 case TDMSDataType.tdmObjectTypeTableMultiple:
@@ -910,12 +908,12 @@ namespace TDMSAPI
                         case TDMSDataType.tdmObjectTypeTable:
                           if (string.IsNullOrEmpty(at.Value.ToString())) { newrow.Attributes[at.SysName].Value = ""; break; }
                           TDMSObject ObjectFMT = ThisApplication.GetObjectByGUID(at.Value.ToString());
-                          if (CurTAttribute.Value == null) CurTAttribute.Value = _value = ObjectFMT;
+                          if (CurTAttribute.Value == null) CurTAttribute.Value = ObjectFMT;
                           break;
                         case TDMSDataType.tdmUserTypeTable:
                           if (string.IsNullOrEmpty(at.Value.ToString())) { newrow.Attributes[at.SysName].Value = ""; break; }
                           TDMSUser userFMT = ThisApplication.Users.Where(user => user.SysName == at.Value.ToString()).First();
-                          if (CurTAttribute.Value == null) CurTAttribute.Value = _value = userFMT;
+                          if (CurTAttribute.Value == null) CurTAttribute.Value = userFMT;
                           break;
                         case TDMSDataType.tdmDateTime:
                           if (!string.IsNullOrEmpty(at.Value.ToString()))
@@ -932,7 +930,7 @@ namespace TDMSAPI
                         case TDMSDataType.tdmClassifier:
                           if (string.IsNullOrEmpty(at.Value.ToString())) { newrow.Attributes[at.SysName].Value = ""; break; }
                           TDMSClassifier t_classifier = ThisApplication.Classifiers.FindBySysId(at.Value.ToString());
-                          if (CurTAttribute.Value == null) CurTAttribute.Value = _value = t_classifier;
+                          if (CurTAttribute.Value == null) CurTAttribute.Value = t_classifier;
                           break;
 
                         case TDMSDataType.tdmObjectTypeTableMultiple:
@@ -1005,19 +1003,18 @@ namespace TDMSAPI
               if (t_object.Attributes.Has(attr.SysName))
               {
                 var t_att = t_object.Attributes[attr.SysName];
-                dynamic _value;
                 switch (t_att.Type)
                 {
                   case TDMSDataType.tdmObjectTypeTable:
                     if (string.IsNullOrEmpty(attr.Value.ToString())) { t_object.Attributes[attr.SysName].Value = ""; break; }
                     TDMSObject ObjectFM = ThisApplication.GetObjectByGUID(attr.Value.ToString());
-                    t_att.Value = _value = ObjectFM;
+                    t_att.Value = ObjectFM;
                     break;
 
                   case TDMSDataType.tdmUserTypeTable:
                     if (string.IsNullOrEmpty(attr.Value.ToString())) { t_object.Attributes[attr.SysName].Value = ""; break; }
                     TDMSUser userFM = ThisApplication.Users.FirstOrDefault(user => user.SysName == attr.Value.ToString());
-                    t_att.Value = _value = userFM;
+                    t_att.Value = userFM;
                     break;
 
                   case TDMSDataType.tdmDateTime:
@@ -1034,7 +1031,7 @@ namespace TDMSAPI
                   case TDMSDataType.tdmClassifier:
                     if (string.IsNullOrEmpty(attr.Value.ToString())) { t_object.Attributes[attr.SysName].Value = ""; break; }
                     TDMSClassifier classifier = ThisApplication.Classifiers.FindBySysId(attr.Value.ToString());
-                    t_att.Value = _value = classifier;
+                    t_att.Value = classifier;
                     break;
 
                   case TDMSDataType.tdmObjectTypeTableMultiple:
@@ -1052,13 +1049,13 @@ namespace TDMSAPI
                           case TDMSDataType.tdmObjectTypeTable:
                             if (string.IsNullOrEmpty(at.Value.ToString())) { newrow.Attributes[at.SysName].Value = ""; break; }
                             TDMSObject ObjectFMT = ThisApplication.GetObjectByGUID(at.Value.ToString());
-                            if (CurTAttribute.Value == null) CurTAttribute.Value = _value = ObjectFMT;
+                            if (CurTAttribute.Value == null) CurTAttribute.Value = ObjectFMT;
                             break;
 
                           case TDMSDataType.tdmUserTypeTable:
                             if (string.IsNullOrEmpty(at.Value.ToString())) { newrow.Attributes[at.SysName].Value = ""; break; }
                             TDMSUser userFMT = ThisApplication.Users.FirstOrDefault(user => user.SysName == at.Value.ToString());
-                            if (CurTAttribute.Value == null) CurTAttribute.Value = _value = userFMT;
+                            if (CurTAttribute.Value == null) CurTAttribute.Value = userFMT;
                             break;
 
                           case TDMSDataType.tdmDateTime:
@@ -1075,7 +1072,7 @@ namespace TDMSAPI
                           case TDMSDataType.tdmClassifier:
                             if (string.IsNullOrEmpty(at.Value.ToString())) { newrow.Attributes[at.SysName].Value = ""; break; }
                             TDMSClassifier t_classifier = ThisApplication.Classifiers.FindBySysId(at.Value.ToString());
-                            if (CurTAttribute.Value == null) CurTAttribute.Value = _value = t_classifier;
+                            if (CurTAttribute.Value == null) CurTAttribute.Value = t_classifier;
                             break;
 
 
@@ -1230,7 +1227,7 @@ namespace TDMSAPI
         foreach (TDMSObject obj in curObject.Uplinks)
         {
           TDMSLinks links = obj.Links;
-          bool isprimary = links.Count(link => link.Primary && link.Object == curObject) > 0 ? true : false;
+          bool isprimary = links.Count(link => link.Primary && link.Object == curObject) > 0;
           result.TContent[i] = new JShortObject()
           {
             Primary = isprimary,
@@ -2789,19 +2786,18 @@ namespace TDMSAPI
           if (user.Attributes.Has(attr.SysName))
           {
             var CurAttr = user.Attributes[attr.SysName];
-            dynamic _value;
             switch (CurAttr.Type)
             {
               case TDMSDataType.tdmObjectTypeTable:
                 if (string.IsNullOrEmpty(attr.Value.ToString())) { user.Attributes[attr.SysName].Value = ""; break; }
                 TDMSObject ObjectFM = ThisApplication.GetObjectByGUID(attr.Value.ToString());
-                if (CurAttr.Value == null) CurAttr.Value = _value = ObjectFM;
+                if (CurAttr.Value == null) CurAttr.Value = ObjectFM;
                 break;
 
               case TDMSDataType.tdmUserTypeTable:
                 if (string.IsNullOrEmpty(attr.Value.ToString())) { user.Attributes[attr.SysName].Value = ""; break; }
                 TDMSUser userFM = ThisApplication.Users.FirstOrDefault(user => user.SysName == attr.Value.ToString());
-                if (CurAttr.Value == null) CurAttr.Value = _value = userFM;
+                if (CurAttr.Value == null) CurAttr.Value = userFM;
                 break;
 
               case TDMSDataType.tdmDateTime:
@@ -2819,7 +2815,7 @@ namespace TDMSAPI
               case TDMSDataType.tdmClassifier:
                 if (string.IsNullOrEmpty(attr.Value.ToString())) { user.Attributes[attr.SysName].Value = ""; break; }
                 TDMSClassifier classifier = ThisApplication.Classifiers.FindBySysId(attr.Value.ToString());
-                if (CurAttr.Value == null) CurAttr.Value = _value = classifier;
+                if (CurAttr.Value == null) CurAttr.Value = classifier;
                 break;
 
 
@@ -2838,13 +2834,13 @@ namespace TDMSAPI
                       case TDMSDataType.tdmObjectTypeTable:
                         if (string.IsNullOrEmpty(att.Value.ToString())) { newrow.Attributes[att.SysName].Value = ""; break; }
                         TDMSObject ObjectFMT = ThisApplication.GetObjectByGUID(att.Value.ToString());
-                        if (CurTAttribute.Value == null) CurTAttribute.Value = _value = ObjectFMT;
+                        if (CurTAttribute.Value == null) CurTAttribute.Value = ObjectFMT;
                         break;
 
                       case TDMSDataType.tdmUserTypeTable:
                         if (string.IsNullOrEmpty(att.Value.ToString())) { newrow.Attributes[att.SysName].Value = ""; break; }
                         TDMSUser userFMT = ThisApplication.Users.FirstOrDefault(user => user.SysName == att.Value.ToString());
-                        if (CurTAttribute.Value == null) CurTAttribute.Value = _value = userFMT;
+                        if (CurTAttribute.Value == null) CurTAttribute.Value = userFMT;
                         break;
 
                       case TDMSDataType.tdmDateTime:
@@ -2862,7 +2858,7 @@ namespace TDMSAPI
                       case TDMSDataType.tdmClassifier:
                         if (string.IsNullOrEmpty(att.Value.ToString())) { newrow.Attributes[att.SysName].Value = ""; break; }
                         TDMSClassifier t_classifier = ThisApplication.Classifiers.FindBySysId(att.Value.ToString());
-                        if (CurTAttribute.Value == null) CurTAttribute.Value = _value = t_classifier;
+                        if (CurTAttribute.Value == null) CurTAttribute.Value = t_classifier;
                         break;
 
                       case TDMSDataType.tdmObjectTypeTableMultiple:
