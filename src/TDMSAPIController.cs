@@ -168,7 +168,7 @@ namespace TDMSAPI
                         dirInfo.Create();
                     foreach (var file in Req.Form.Files)
                     {
-                        bool rejection = false;
+                        bool accepted = false;
                         if (file.Length > 0)
                         {
                             var filePath = RootFolder + Path.GetFileName(file.FileName);
@@ -187,13 +187,13 @@ namespace TDMSAPI
 
                                     CurObject.Update();
                                     ThisApplication.SaveChanges();
-                                    rejection = true;
+                                    accepted = true;
                                     break;
                                 }
                             }
                             
                         }
-                        if (!rejection)
+                        if (!accepted)
                             reason += $"Файл:'{file.FileName}' не был загружен, данный тип файла не поддерживается типом объекта: '{CurObject.ObjectDef.Description}'";
 
                     }
@@ -2153,15 +2153,6 @@ namespace TDMSAPI
           FileDownloadName = "filename.extension"
         };
 
-
-
-        var options = new JsonSerializerOptions
-        {
-          Encoder = System.Text.Encodings.Web.JavaScriptEncoder.Create(UnicodeRanges.All, UnicodeRanges.Cyrillic),
-          WriteIndented = true
-        };
-
-
         return result;
 
       }
@@ -2950,7 +2941,7 @@ namespace TDMSAPI
                 break;
 
               case "Boolean":
-                _curObject.GetType().GetProperty(sourceProperty.Name).SetValue(_curObject, (Boolean?)valuecur);
+                _curObject.GetType().GetProperty(sourceProperty.Name).SetValue(_curObject, valuecur);
                 break;
 
               default:
@@ -3022,7 +3013,7 @@ namespace TDMSAPI
                                 break;
 
                             case "Boolean":
-                                _curObject.GetType().GetProperty(sourceProperty.Name).SetValue(_curObject, (Boolean?)valuecur);
+                                _curObject.GetType().GetProperty(sourceProperty.Name).SetValue(_curObject, valuecur);
                                 break;
 
                             default:
@@ -3441,7 +3432,7 @@ namespace TDMSAPI
                                 break;
 
                             case "Boolean":
-                                _curObject.GetType().GetProperty(sourceProperty.Name).SetValue(_curObject, (Boolean?)valuecur);
+                                _curObject.GetType().GetProperty(sourceProperty.Name).SetValue(_curObject, valuecur);
                                 break;
 
                             default:
